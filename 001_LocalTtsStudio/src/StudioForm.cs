@@ -4,7 +4,7 @@ Preferences preferences; LocalModelEngine engine; readonly TextBox input; readon
 readonly StudioButton generate= Theme.Button("Generate speech", true); readonly StudioButton play= Theme.Button("Play", false); readonly StudioButton stop= Theme.Button("Stop", false); readonly StudioButton save=
 Theme.Button("Save WAV", false); readonly StudioButton cancel= Theme.Button("Cancel task", false); readonly StudioButton settings= Theme.Button("Settings", false); readonly StudioButton install=
 Theme.Button("Install model", false); readonly StudioButton spoken= Theme.Button("Spoken text", false);
-NotifyIcon? tray; Icon? shellSmall; Icon? shellLarge; System.Media.SoundPlayer? player; CancellationTokenSource? operation; bool closingAfterCancel; bool testing=false; string? resultPath; SpokenResult? spokenResult=null;
+NotifyIcon? tray; Icon? shellSmall; Icon? shellLarge; System.Media.SoundPlayer? player; CancellationTokenSource? operation; bool closingAfterCancel; bool shown; bool testing=false; string? resultPath; SpokenResult? spokenResult=null;
 readonly System.Windows.Forms.Timer playbackTimer; DateTime playbackEnds; double duration;
 public StudioForm(bool test=false){ preferences=Preferences.Load(); input=new TextBox(); voice=new StudioComboBox(); language=new StudioComboBox(); speed=new TrackBar(); speedLabel=Theme.Label("1.00×",false);
  status=Theme.Label("",false); count=Theme.Label("0 / 50,000 characters",true); modelText=Theme.Label("",false); resultLabel=Theme.Label("Your audio will appear here.",true); progress=new ProgressBar(); playbackTimer=new System.Windows.Forms.Timer(); testing=test;
@@ -21,6 +21,11 @@ public StudioForm(bool test=false){ preferences=Preferences.Load(); input=new Te
 /// <summary>
 /// The ??= keeps the loaded icons when the handle is recreated, for example after a style change.
 /// </summary>
+/// <summary>
+/// Windows raises Shown once and paints the whole window even off screen; Mono raises it at every Show
+/// and paints only what the X server exposes, so the first Show asks every control to paint.
+/// </summary>
+protected override void OnShown(EventArgs e){if(shown)return;shown=true;Invalidate(true);base.OnShown(e);}
 protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e); shellSmall??=AppPaths.Icon(16); shellLarge??=AppPaths.Icon(48); ShellIdentity.Apply(Handle,shellSmall,shellLarge);}
 
 /// <summary>
