@@ -22,7 +22,7 @@ public sealed class StudioTests : IDisposable
     {
         var info = new ProcessStartInfo(Path.Combine(Bin, exe), string.Join(" ", args.Select(LocalModelEngine.Quote))) { UseShellExecute = false, RedirectStandardOutput = true };
         using var process = Process.Start(info)!;
-        string output = process.StandardOutput.ReadToEnd();
+        process.StandardOutput.ReadToEnd();
         Assert.True(process.WaitForExit(300000), exe + " did not finish");
         return process.ExitCode;
     }

@@ -23,9 +23,9 @@ public StudioForm(bool test=false){ preferences=Preferences.Load(); input=new Te
 /// </summary>
 /// <summary>
 /// Windows raises Shown once and paints the whole window even off screen; Mono raises it at every Show
-/// and paints only what the X server exposes, so the first Show asks every control to paint.
+/// and paints only what the X server exposes, so the first Show paints every control once.
 /// </summary>
-protected override void OnShown(EventArgs e){if(shown)return;shown=true;Invalidate(true);base.OnShown(e);}
+protected override void OnShown(EventArgs e){if(shown)return;shown=true;foreach(Control control in Descendants(this))control.Refresh();base.OnShown(e);}
 protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e); shellSmall??=AppPaths.Icon(16); shellLarge??=AppPaths.Icon(48); ShellIdentity.Apply(Handle,shellSmall,shellLarge);}
 
 /// <summary>
