@@ -19,13 +19,13 @@ public StudioForm(bool test=false){ preferences=Preferences.Load(); input=new Te
  // hides the window to the tray only outside test mode.
  try{if(File.Exists(AppPaths.InData("draft.txt"))){var saved=File.ReadAllText(AppPaths.InData("draft.txt"));input.Text=saved.Substring(0,Math.Min(50000,saved.Length));}}catch{} playbackTimer.Interval=200; playbackTimer.Tick+=(s,e)=>{if(DateTime.Now>=playbackEnds){StopPlayback(); status.Text="Playback finished. Save the WAV to keep a copy.";}}; Resize+=(s,e)=>{if(!testing && preferences.MinimizeToTray && WindowState==FormWindowState.Minimized)Hide();}; FormClosing+=OnClosing; }
 /// <summary>
-/// The ??= keeps the loaded icons when the handle is recreated, for example after a style change.
-/// </summary>
-/// <summary>
 /// Windows raises Shown once and paints the whole window even off screen; Mono raises it at every Show
 /// and paints only what the X server exposes, so the first Show paints every control once.
 /// </summary>
 protected override void OnShown(EventArgs e){if(shown)return;shown=true;foreach(Control control in Descendants(this))control.Refresh();base.OnShown(e);}
+/// <summary>
+/// The ??= keeps the loaded icons when the handle is recreated, for example after a style change.
+/// </summary>
 protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e); shellSmall??=AppPaths.Icon(16); shellLarge??=AppPaths.Icon(48); ShellIdentity.Apply(Handle,shellSmall,shellLarge);}
 
 /// <summary>

@@ -53,8 +53,8 @@ internal static class Theme { public static readonly Color Background=Color.From
  public static StudioButton Button(string text,bool primary)=>new StudioButton{Text=text,Primary=primary,AutoSize=true,MinimumSize=new Size(96,38),Padding=new Padding(12,4,12,4),Margin=new Padding(0,0,10,0)};
  public static Label Label(string text,bool muted)=>new Label{Text=text,AutoSize=true,ForeColor=muted?Muted:Color.White,Margin=new Padding(0,0,0,8)};
  /// <summary>
-/// Callers style the columns of a wider table; a single column takes the whole width.
-/// </summary>
+ /// Callers style the columns of a wider table; a single column takes the whole width.
+ /// </summary>
  public static TableLayoutPanel Table(int columns){var table=new TableLayoutPanel{ColumnCount=columns,RowCount=1,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Dock=DockStyle.Fill,Margin=Padding.Empty,Padding=Padding.Empty};if(columns==1)table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));return table;}}
 /// <summary>
 /// A list entry: the code is stored, the text is shown.
