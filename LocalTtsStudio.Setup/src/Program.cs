@@ -119,7 +119,7 @@ internal static class Program
             string staleStartShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "AI Craft Pad Local TTS Studio.lnk");
             if (File.Exists(staleStartShortcut))
             {
-                string stalePath = (string)shell.CreateShortcut(staleStartShortcut).TargetPath;
+                string stalePath = shell.CreateShortcut(staleStartShortcut).TargetPath;
                 // The old shortcut is removed only when its target reports this app's product
                 // name.
                 if (File.Exists(stalePath) && FileVersionInfo.GetVersionInfo(stalePath).ProductName == "AI Craft Pad Local TTS Studio") File.Delete(staleStartShortcut);
